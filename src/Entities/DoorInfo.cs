@@ -23,8 +23,6 @@ namespace Ixdalin.OSSSO.OSDPForOSS.Entities
 
             DoorOrGroupId = data.CombineTwoBytes();
             DayTimeSchedule = (byte)((data[2] >> 4));
-            // Bit 3 set is read as a door group here, while GetData writes bit 3 as the inverse of
-            // IsDoorGroup, so a decode and re-encode does not give back the same flag.
             IsDoorGroup = (data[2] & 0x08) == 0x08;
             ToggleDoor = (data[2] & 0x04) == 0x04;
             UnlockTime = UnlockTime.DefaultTime;
@@ -70,7 +68,7 @@ namespace Ixdalin.OSSSO.OSDPForOSS.Entities
             bytes[1] = (byte)(DoorOrGroupId & 0xFF);
             // The schedule index must be 0 to 15; higher bits are lost in the byte cast.
             bytes[2] = (byte)(DayTimeSchedule << 4);
-            bytes[2].SetBitAt(3, !IsDoorGroup);
+            bytes[2].SetBitAt(3, IsDoorGroup);
             bytes[2].SetBitAt(2, ToggleDoor);
             bytes[2].SetBitAt(1, UnlockTime == Enumerations.UnlockTime.ExtendedTime);
             return bytes;

@@ -251,7 +251,7 @@ namespace Ixdalin.OSSSO.OSDPForOSS.Extensions
             }
         }
 
-        public static byte[] SetRange(this IEnumerable<byte> bytes, int from, int length, byte value)
+        public static byte[] SetRange(this IEnumerable<byte> bytes, int from, int length, byte value = 0)
         {
             var array = bytes as byte[] ?? bytes.ToArray();
 

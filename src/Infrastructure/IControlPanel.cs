@@ -4,7 +4,7 @@ using System.Threading.Tasks;
 using Ixdalin.OSSSO.OSDPForOSS.EventArguments;
 using Ixdalin.OSSSO.OSDPForOSS.Entities;
 using OSDP.Net.Connections;
-using OSDP.Net.ControlPanel;
+using static OSDP.Net.ControlPanel;
 using OSDP.Net.Model.CommandData;
 
 namespace Ixdalin.OSSSO.OSDPForOSS.Infrastructure;

@@ -1,6 +1,6 @@
 using System.Threading.Tasks;
 using Ixdalin.OSSSO.OSDPForOSS.OSDP;
-using OSDP.Net.ControlPanel;
+using static OSDP.Net.ControlPanel;
 
 namespace Ixdalin.OSSSO.OSDPForOSS.Interfaces;
 

@@ -7,7 +7,7 @@ using Ixdalin.OSSSO.OSDPForOSS.EventArguments;
 using Ixdalin.OSSSO.OSDPForOSS.Interfaces;
 using OSDP.Net;
 using OSDP.Net.Connections;
-using OSDP.Net.ControlPanel;
+using static OSDP.Net.ControlPanel;
 using OSDP.Net.Model.CommandData;
 using OSDP.Net.Model.ReplyData;
 using Timer = System.Timers.Timer;

@@ -24,7 +24,7 @@ using Ixdalin.OSSSO.OSDPForOSS.OSDP;
 using Ixdalin.OSSSO.OSDPForOSS.OSDP.Commands;
 using MediatR;
 using Microsoft.Extensions.Logging;
-using OSDP.Net.ControlPanel;
+using static OSDP.Net.ControlPanel;
 using OSDP.Net.Model.ReplyData;
 
 namespace Ixdalin.OSSSO.OSDPForOSS.OSDP
@@ -126,9 +126,11 @@ namespace Ixdalin.OSSSO.OSDPForOSS.OSDP
 
             _logger.LogInformation("Disconnected from {EndPoint}", _connectionContext.EndPoint);
 
-            // This is null if StartConnection was never called. Awaiting it would then throw a
-            // NullReferenceException.
-            await _initReaderTask;
+            // The init task exists only when StartConnection was called.
+            if (_initReaderTask != null)
+            {
+                await _initReaderTask;
+            }
 
             // The scope was created per reader by the factory. Disposing it releases this reader's
             // registrations, including the connection context.

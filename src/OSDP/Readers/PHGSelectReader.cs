@@ -1,6 +1,6 @@
 using Ixdalin.OSSSO.OSDPForOSS.Interfaces;
 using Microsoft.Extensions.Logging;
-using OSDP.Net.ControlPanel;
+using static OSDP.Net.ControlPanel;
 using OSDP.Net.Model.CommandData;
 using System;
 using System.Linq;
