@@ -148,7 +148,7 @@ namespace Ixdalin.OSSSO.OSDPForOSS.Tests
             await using var harness = new ReaderHarness();
             await using var scope = harness.Container.BeginLifetimeScope(OsdpReaderFactory.LifetimeScopeName, x => x.RegisterInstance(harness.Context()));
             scope.Resolve<IOsdpReader>().StartConnection();
-            harness.WaitFor(x => x.Contains(ConnectedBlinks));
+            harness.WaitFor(x => x.Contains("ID report: firmware 2.4.17"));
             var from = harness.Device.Log.Count;
             var busReader = scope.Resolve<IBusReader>();
 
