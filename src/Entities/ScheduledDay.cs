@@ -87,7 +87,7 @@ namespace Ixdalin.OSSSO.OSDPForOSS.Entities
             var data = new byte[NumberOfBytes];
 
             // Bit 7 of the day byte is never set.
-            for (int idx = 0; idx < 4; idx++)
+            for (int idx = 0; idx < NumberOfBytes; idx++)
             {
                 data[idx] = 0;
             }

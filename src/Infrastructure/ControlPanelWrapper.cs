@@ -223,6 +223,8 @@ public class ControlPanelWrapper : IControlPanel, IDisposable
         // losing the stream.
         _cardDataReceivedSubject?.OnCompleted();
         _cardDataReceivedSubject?.Dispose();
+        // Connections that are still running stop with the control panel.
+        _controlPanel.Shutdown();
     }
 
     private void ControlPanel_OnRawCardDataReplyReceived(object? sender, ControlPanel.RawCardDataReplyEventArgs e)

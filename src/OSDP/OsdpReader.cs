@@ -42,7 +42,7 @@ namespace Ixdalin.OSSSO.OSDPForOSS.OSDP
         /// replaces the entry, so replies always act on the most recent sequence. Only one sequence
         /// per address is tracked at a time.
         /// </summary>
-        private readonly Dictionary<byte, MultiSequenceDataHandling> _manufacturerReceivedByDeviceAddress = new Dictionary<byte, MultiSequenceDataHandling>();
+        private readonly ConcurrentDictionary<byte, MultiSequenceDataHandling> _manufacturerReceivedByDeviceAddress = new ConcurrentDictionary<byte, MultiSequenceDataHandling>();
         private readonly IDisposable _connectionStatusChangedSubscription;
         private readonly IDisposable _cardDataReceivedSubscription;
         private readonly IDisposable _manufacturerReplySubscription;
@@ -97,7 +97,7 @@ namespace Ixdalin.OSSSO.OSDPForOSS.OSDP
 
             // LongRunning keeps the retry loop off the thread pool, because it can wait
             // indefinitely for the reader to come online.
-            _initReaderTask = Task.Factory.StartNew(InitializeReaderConnectionAsync, TaskCreationOptions.LongRunning);
+            _initReaderTask = Task.Factory.StartNew(InitializeReaderConnectionAsync, TaskCreationOptions.LongRunning).Unwrap();
         }
 
         /// <inheritdoc cref="ScsBusAdapter.UpdateReaderConfiguration"/>
@@ -211,17 +211,17 @@ namespace Ixdalin.OSSSO.OSDPForOSS.OSDP
 
         private async Task<bool> IsReaderConnectedAsync(TimeSpan timeout, CancellationToken cancellationToken)
         {
-            if (_connectionBus.IsOnline(_connectionContext.DeviceAddress))
-            {
-                return true;
-            }
-
             // First setup up task where connection is established
             var successfulConnectionTask = _connectionBus.ConnectionStatusChanged
                 .Where(x => x.EventArgs.Address == _connectionContext.DeviceAddress)
                 .Where(x => x.EventArgs.IsConnected)
                 .Take(1)
                 .ToTask(cancellationToken);
+
+            if (_connectionBus.IsOnline(_connectionContext.DeviceAddress))
+            {
+                return true;
+            }
 
             // Setup a delay task based on timeout
             Task delayTask = Task.Delay(timeout, cancellationToken);
@@ -231,7 +231,7 @@ namespace Ixdalin.OSSSO.OSDPForOSS.OSDP
 
             // Reports true only when the connected event arrived. A delay that ran out or a
             // cancellation both give false.
-            return successfulConnectionTask.IsCompleted;
+            return successfulConnectionTask.IsCompletedSuccessfully;
         }
 
         private async Task SendManufacturerCommandAsync(byte deviceAddress, IManufacturerCommand manufacturerCommand, Action<ReturnReplyData<ManufacturerSpecific>> continueWith = null)
@@ -529,9 +529,10 @@ namespace Ixdalin.OSSSO.OSDPForOSS.OSDP
                     {
                         _logger.LogTrace("Processing next read operation");
                     }
-                    // The next chunk is chained from the reply handler. The returned task is not
-                    // awaited, so its errors are not caught here.
-                    dataHandling.ContinueWithFunction(info.Address, dataHandling);
+                    // The next chunk is chained from the reply handler. A send that fails shows the
+                    // write failure.
+                    dataHandling.ContinueWithFunction(info.Address, dataHandling)
+                        .ContinueWith(_ => dataHandling.ErrorProceedWith?.Invoke(info.Address, dataHandling.CardSpecification), TaskContinuationOptions.OnlyOnFaulted);
                     return;
                 }
 
@@ -560,7 +561,8 @@ namespace Ixdalin.OSSSO.OSDPForOSS.OSDP
 
                 if (dataHandling.Writing)
                 {
-                    dataHandling.ContinueWith?.Invoke(info.Address, dataHandling.CardSpecification);
+                    dataHandling.ContinueWith?.Invoke(info.Address, dataHandling.CardSpecification)
+                        .ContinueWith(_ => dataHandling.ErrorProceedWith?.Invoke(info.Address, dataHandling.CardSpecification), TaskContinuationOptions.OnlyOnFaulted);
                 }
                 else
                 {
@@ -572,6 +574,8 @@ namespace Ixdalin.OSSSO.OSDPForOSS.OSDP
                             if (x.Exception != null)
                             {
                                 // Fetch data failed so do not continue sending new commands
+                                _logger.LogError(x.Exception, "Error handling the manufacturer command");
+                                dataHandling.ErrorProceedWith?.Invoke(info.Address, dataHandling.CardSpecification);
                                 return;
                             }
 

@@ -62,6 +62,17 @@ namespace OSDP.Net
         }
 
         /// <summary>
+        /// Stops every connection that is still running.
+        /// </summary>
+        public void Shutdown()
+        {
+            foreach (var connectionId in _buses.Keys)
+            {
+                StopConnection(connectionId);
+            }
+        }
+
+        /// <summary>
         /// (Re)places the device at the address; with a secure channel it comes online once the key
         /// handshake succeeds with its key, or with the default key SCBK-D when none is given.
         /// </summary>

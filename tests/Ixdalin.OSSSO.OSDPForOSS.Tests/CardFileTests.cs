@@ -51,6 +51,22 @@ namespace Ixdalin.OSSSO.OSDPForOSS.Tests
         }
 
         [Fact]
+        public void SchedulesOfDifferentSizesAreWrittenAtTheHeaderSizes()
+        {
+            var small = new DayTimeSchedule(1, 1);
+            small.DaySchedules[0].Monday = true;
+            var large = new DayTimeSchedule(2, 2);
+            large.DaySchedules[1].TimePeriods[1].ValidUntil = new TimeSpan(23, 59, 0);
+            var data = new MifareDataFile { Validity = new DateTime(2099, 1, 1), DayTimeSchedules = new List<DayTimeSchedule> { small, large } }.GetData();
+
+            var header = new DataFileHeader(data[8..16]);
+            Assert.Equal((2, 2), (header.NumberOfDayIDs, header.NumberOfTimePeriods));
+            Assert.Equal(8 + 8 + 2 * 18, data.Length);
+            Assert.True(new DayTimeSchedule(data[16..34], 2, 2).DaySchedules[0].Monday);
+            Assert.Equal(new TimeSpan(23, 59, 0), new DayTimeSchedule(data[34..52], 2, 2).DaySchedules[1].TimePeriods[1].ValidUntil);
+        }
+
+        [Fact]
         public void ExpiredCardGetsValidityAndSiteIdOnly()
         {
             Assert.Equal(new byte[] { 0x20, 0x20, 0x01, 0x02, 0x00, 0x00, 0x01, 0x02 }, CardData(new DateTime(2020, 1, 2)).DataFile.GetData());

@@ -40,7 +40,10 @@ namespace Ixdalin.OSSSO.OSDPForOSS.Tests
             Assert.Equal(new byte[] { 0x00, 0x10, 0x17 }, backup.ManufacturerData.VendorCode);
             Assert.Equal(new byte[] { 0x01, 0x57, 0x12, 0x28, 0x15, 0xA1, 0xA2, 0xA3, 0x01, 0x01, 0x01, 0x02 }
                 .Concat(new byte[14]).Concat(new byte[] { 0x01, 0x02, 0x00, 0x03, 9, 8, 7 }), backup.ManufacturerData.Data);
-            Assert.Equal(3, backup.DataLength);
+            backup.WriteData = new List<byte> { 6, 5, 4, 3 };
+            Assert.Equal(new byte[] { 0x00, 0x04, 6, 5, 4, 3 }, backup.ManufacturerData.Data[28..]);
+            backup.DataLength = 2;
+            Assert.Equal(new byte[] { 0x00, 0x02, 6, 5 }, backup.ManufacturerData.Data[28..]);
             Assert.Equal(0x00, Command(MifareFileTypeAction.WriteDataFile, true).ManufacturerData.Data[4]);
             Assert.Throws<ArgumentException>(() => Command(MifareFileTypeAction.ReadDataFile, true).ManufacturerData);
         }

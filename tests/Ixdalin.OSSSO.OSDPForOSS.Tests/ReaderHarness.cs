@@ -99,10 +99,11 @@ namespace Ixdalin.OSSSO.OSDPForOSS.Tests
             _notifications = notifications;
         }
 
-        public Task Handle(ReaderSecureChannelKeySet notification, CancellationToken cancellationToken)
+        public async Task Handle(ReaderSecureChannelKeySet notification, CancellationToken cancellationToken)
         {
+            // The caller stores that the reader holds its key, which takes a moment.
+            await Task.Delay(300);
             _notifications.Enqueue(notification);
-            return Task.CompletedTask;
         }
     }
 }

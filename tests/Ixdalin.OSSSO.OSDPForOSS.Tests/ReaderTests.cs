@@ -1,14 +1,23 @@
 using System;
+using System.IO;
 using System.Linq;
 using System.Net;
+using System.Reactive;
+using System.Reactive.Linq;
+using System.Reactive.Subjects;
 using System.Threading;
 using System.Threading.Tasks;
 using Autofac;
 using Ixdalin.OSSSO.OSDPForOSS.Entities;
 using Ixdalin.OSSSO.OSDPForOSS.Enumerations;
+using Ixdalin.OSSSO.OSDPForOSS.EventArguments;
 using Ixdalin.OSSSO.OSDPForOSS.Interfaces;
 using Ixdalin.OSSSO.OSDPForOSS.OSDP;
+using OSDP.Net.Model.CommandData;
+using OSDP.Net.Model.ReplyData;
 using PhgSelectReader;
+using Reply = OSDP.Net.Model.ReplyData.ManufacturerSpecific;
+using static OSDP.Net.ControlPanel;
 
 namespace Ixdalin.OSSSO.OSDPForOSS.Tests
 {
@@ -125,21 +134,55 @@ namespace Ixdalin.OSSSO.OSDPForOSS.Tests
             Assert.Contains("LED 2: temporary SetTemporaryAndStartTimer Red/Black on 1 off 1 timer 10, permanent Nop Black/Black", log);
         }
 
+        [Theory]
+        [InlineData(2)]
+        [InlineData(3)]
+        public async Task FailedSendOfTheNextChunkShowsWritingFailed(int failingSend)
+        {
+            await using var harness = new ReaderHarness();
+            harness.Cards[DesfireCodeData] = Desfire;
+            var bus = new FailingConnectionBus(failingSend);
+            await using var scope = harness.Container.BeginLifetimeScope(OsdpReaderFactory.LifetimeScopeName, x =>
+            {
+                x.RegisterInstance(harness.Context());
+                x.RegisterInstance(bus).As<IConnectionBus>();
+            });
+            scope.Resolve<IOsdpReader>().UpdateReaderConfiguration(new ReaderConfiguration(SelectReaderDevice.DefaultCardKey, SelectReaderDevice.DefaultApplicationId));
+
+            bus.Cards.OnNext(new EventPattern<CardDataReceivedEventArgs>(bus, new CardDataReceivedEventArgs(Guid.Empty, 1, DesfireCodeData)));
+
+            Assert.True(SpinWait.SpinUntil(() => bus.Buzzers == 2, 10000), "no writing failed feedback");
+            Assert.Equal(failingSend, bus.Sends);
+        }
+
         [Fact]
         public async Task DisposeStopsPollingAndClosesTheConnection()
         {
             await using var harness = new ReaderHarness();
-            var reader = harness.Start();
-            harness.WaitFor(x => x.Contains(ConnectedBlinks));
+            var starting = harness.Start();
+            harness.WaitFor(x => x.Any(y => y.StartsWith("KEYSET")));
+            await starting.DisposeAsync();
+            Assert.Single(harness.KeySetNotifications);
+            harness.WaitFor(x => x.Contains("ACU disconnected"));
+
+            var from = harness.Device.Log.Count;
+            var reader = harness.Start(isSecureChannelKeySet: true);
+            harness.WaitFor(x => x.Contains(ConnectedBlinks), from);
 
             await reader.DisposeAsync();
-            harness.WaitFor(x => x.Contains("ACU disconnected"));
+            harness.WaitFor(x => x.Contains("ACU disconnected"), from);
             var polls = harness.Device.PollCount;
             Thread.Sleep(500);
 
             Assert.Equal(polls, harness.Device.PollCount);
             Assert.False(harness.Device.ClientConnected);
             await harness.Container.Resolve<IOsdpReaderFactory>().Create(harness.Context()).DisposeAsync();
+
+            from = harness.Device.Log.Count;
+            harness.Start(isSecureChannelKeySet: true);
+            harness.WaitFor(x => x.Contains("ACU connected"), from);
+            await harness.Container.DisposeAsync();
+            harness.WaitFor(x => x.Contains("ACU disconnected"), from);
         }
 
         [Fact]
@@ -164,5 +207,56 @@ namespace Ixdalin.OSSSO.OSDPForOSS.Tests
             }, harness.Device.Log.Skip(from).Take(4));
             Assert.Equal(3, harness.Device.Log.Skip(from + 6).Count(x => x.StartsWith("buzzer")));
         }
+    }
+
+    /// <summary>
+    /// A bus whose card writes succeed until the given send, which fails as a dropped connection does.
+    /// </summary>
+    public class FailingConnectionBus : IConnectionBus
+    {
+        private readonly int _failingSend;
+        private readonly Subject<EventPattern<ManufacturerSpecificReplyEventArgs>> _replies = new Subject<EventPattern<ManufacturerSpecificReplyEventArgs>>();
+        private int _buzzers;
+
+        public FailingConnectionBus(int failingSend)
+        {
+            _failingSend = failingSend;
+        }
+
+        public Subject<EventPattern<CardDataReceivedEventArgs>> Cards { get; } = new Subject<EventPattern<CardDataReceivedEventArgs>>();
+        public int Sends { get; private set; }
+        public int Buzzers => _buzzers;
+        public IObservable<EventPattern<ConnectionStatusEventArgs>> ConnectionStatusChanged => Observable.Never<EventPattern<ConnectionStatusEventArgs>>();
+        public IObservable<EventPattern<ManufacturerSpecificReplyEventArgs>> ManufacturerSpecificReplyReceived => _replies;
+        public IObservable<EventPattern<CardDataReceivedEventArgs>> CardDataReceived => Cards;
+        public bool ConnectionStarted => false;
+
+        public async Task<ReturnReplyData<Reply>> SendManufacturerSpecificCommandAsync(byte deviceAddress, global::OSDP.Net.Model.CommandData.ManufacturerSpecific manufacturerData)
+        {
+            await Task.Yield();
+            if (++Sends == _failingSend)
+            {
+                throw new IOException("Connection dropped");
+            }
+            var reply = new Reply(manufacturerData.VendorCode, new byte[] { 0x01, 0x57, 0x00 });
+            _replies.OnNext(new EventPattern<ManufacturerSpecificReplyEventArgs>(this, new ManufacturerSpecificReplyEventArgs(Guid.Empty, deviceAddress, reply)));
+            return new ReturnReplyData<Reply>(reply);
+        }
+
+        public Task ReaderLedControlAsync(byte deviceAddress, ReaderLedControl readerLedControl) => Task.CompletedTask;
+
+        public Task ReaderBuzzerControlAsync(byte deviceAddress, ReaderBuzzerControl buzzerControl)
+        {
+            Interlocked.Increment(ref _buzzers);
+            return Task.CompletedTask;
+        }
+
+        public void Connect(IPEndPoint endPoint, int baudRate) => throw new NotSupportedException();
+        public void StopConnection() { }
+        public void AddDevice(byte deviceAddress, byte[] secureChannelKey = null) => throw new NotSupportedException();
+        public void RemoveDevice(byte deviceAddress) { }
+        public Task<bool> SetEncryptionKeyAsync(byte deviceAddress, byte[] secureChannelKey) => throw new NotSupportedException();
+        public bool IsOnline(byte deviceAddress) => false;
+        public Task<DeviceInformation> GetDeviceInformationAsync(byte deviceAddress) => throw new NotSupportedException();
     }
 }

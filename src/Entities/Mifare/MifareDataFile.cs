@@ -66,7 +66,17 @@ namespace Ixdalin.OSSSO.OSDPForOSS.Entities.Mifare
                 
             foreach (DayTimeSchedule schedule in DayTimeSchedules)
             {
-                list.AddRange(schedule.GetData());
+                // Each schedule takes the header's sizes: every day is padded to the most time
+                // periods, and empty days follow up to the most days.
+                for (int dayIndex = 0; dayIndex < numberOfDayIds; dayIndex++)
+                {
+                    byte[] day = new byte[ScheduledDay.GetNumberOfBytes(numberOfTimePeriods)];
+                    if (dayIndex < schedule.DaySchedules.Length)
+                    {
+                        schedule.DaySchedules[dayIndex].GetData().CopyTo(day, 0);
+                    }
+                    list.AddRange(day);
+                }
             }
             return list.ToArray();
         }

@@ -206,14 +206,11 @@ namespace Ixdalin.OSSSO.OSDPForOSS.OSDP.Commands
             // BitConverter produces little-endian bytes on common platforms, so reversing them
             // gives big-endian. For example, 0x0102 becomes 01 02.
             data.AddRange(BitConverter.GetBytes(StartAddress).Reverse());
-            // DataLength is reduced to the actual data size and this change is kept on the
-            // property. For example, the default of 262 with 100 data bytes becomes 100.
-            if (DataLength > WriteData.Count)
-            {
-                DataLength = (short)WriteData.Count;
-            }
-            data.AddRange(BitConverter.GetBytes(DataLength).Reverse());
-            data.AddRange(WriteData);
+            // The length sent is DataLength reduced to the actual data size, and exactly that many
+            // data bytes follow. For example, the default of 262 with 100 data bytes sends 100.
+            var dataLength = Math.Min(DataLength, (short)WriteData.Count);
+            data.AddRange(BitConverter.GetBytes(dataLength).Reverse());
+            data.AddRange(WriteData.Take(dataLength));
 
             // Only the copy used for logging is masked, at the application id and the key, so that
             // the key never appears in the debug log; the telegram that is sent is unchanged.
