@@ -16,7 +16,7 @@ namespace Ixdalin.OSSSO.OSDPForOSS
 
             // Instances resolve once per lifetime scope tagged "session", so a resolve outside
             // such a scope throws instead of sharing one instance.
-            return builder.InstancePerMatchingLifetimeScope("session");
+            return builder.InstancePerMatchingLifetimeScope(OSDP.OsdpReaderFactory.LifetimeScopeName);
         }
     }
 }

@@ -75,7 +75,7 @@ namespace Ixdalin.OSSSO.OSDPForOSS.Entities
         }
         private static int GetNumberOfBytes(int daySchedules, int timeIntervalsPerSchedule)
         {
-            return daySchedules * (timeIntervalsPerSchedule * 4 + 1);
+            return daySchedules * ScheduledDay.GetNumberOfBytes(timeIntervalsPerSchedule);
         }
 
     }

@@ -42,7 +42,7 @@ namespace Ixdalin.OSSSO.OSDPForOSS.Entities
             for (int index = 0; index < timeIntervals; index++)
             {
                 // Each period starts after the day byte at offset 1 + 4 * index.
-                var bytes = data.Skip(1 + index * 4).Take(4).ToArray();
+                var bytes = data.Skip(1 + index * TimePeriod.NumberOfBytes).Take(TimePeriod.NumberOfBytes).ToArray();
                 TimePeriod period = new TimePeriod(bytes);
                 timePeriods.Add(period);
             }
@@ -63,7 +63,7 @@ namespace Ixdalin.OSSSO.OSDPForOSS.Entities
         /// <summary>
         /// Follows the TimePeriods array, which is fixed in length after construction.
         /// </summary>
-        public int NumberOfBytes => TimePeriods.Length * 4 + 1;
+        public int NumberOfBytes => TimePeriods.Length * TimePeriod.NumberOfBytes + 1;
 #pragma warning restore CA1822 // Mark members as static
         public override string ToString()
         {
@@ -112,7 +112,7 @@ namespace Ixdalin.OSSSO.OSDPForOSS.Entities
 
         public static int GetNumberOfBytes(int timeIntervals)
         {
-            return 1 + timeIntervals * 4;
+            return 1 + timeIntervals * TimePeriod.NumberOfBytes;
         }
     }
 }

@@ -41,8 +41,8 @@ namespace Ixdalin.OSSSO.OSDPForOSS.Entities
 
         public byte[] GetData()
         {
-            var data = new byte[4];
-            for (int idx = 0; idx < 4; idx++)
+            var data = new byte[NumberOfBytes];
+            for (int idx = 0; idx < NumberOfBytes; idx++)
             {
                 data[idx] = 0;
             }

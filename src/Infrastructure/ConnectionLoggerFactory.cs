@@ -22,7 +22,7 @@ namespace Ixdalin.OSSSO.OSDPForOSS.Infrastructure
 
             // The logger category includes the address and the port, so each connection logs under
             // its own category; for example, port 4001 gives "..._4001".
-            return _loggerFactory.CreateLogger($"UpdateReaderConnectionLog.{endPoint.Address}_{endPoint.Port}");
+            return _loggerFactory.CreateLogger($"{Constants.ConnectionLoggerPrefix}.{endPoint.Address}_{endPoint.Port}");
         }
     }
 }

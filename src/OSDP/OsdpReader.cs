@@ -399,7 +399,7 @@ namespace Ixdalin.OSSSO.OSDPForOSS.OSDP
                 ReaderAddress = deviceAddress,
                 ApplicationId = _mifareApplicationId,
                 ReadWriteKey = _mifareReadWriteKey,
-                CardId = 18,
+                CardId = (byte)OssCardId.DesfireMultiSequence,
                 KeySource = KeySource.Parameters,
                 Action = fullTelegram.MifareAction,
                 FileNumber = fullTelegram.MifareFileNumber,

@@ -38,7 +38,7 @@ namespace Ixdalin.OSSSO.OSDPForOSS.OSDP.Commands
         /// <summary>
         /// ID of data module (normally 0x12)
         /// </summary>
-        public byte CardId { get; set; } = 0x12;
+        public byte CardId { get; set; } = (byte)OssCardId.DesfireMultiSequence;
 
         /// <summary>
         /// how is the data file protected, see <see cref="DataFileType"/>
