@@ -62,10 +62,10 @@ namespace Ixdalin.OSSSO.OSDPForOSS.Extensions
             if (date is null)
             {
                 return;
-            };
+            }
 
             // The format string always gives 12 digits, so exactly six bytes are filled.
-            string dateString = ((DateTime)date).ToString("yyyyMMddHHmm");
+            string dateString = date.Value.ToString("yyyyMMddHHmm");
             var charArray = dateString.ToCharArray();
             var parsedSegments = charArray.Select(x => Int32.Parse(x.ToString()));
             bool isEvenIndex = false;
@@ -101,8 +101,7 @@ namespace Ixdalin.OSSSO.OSDPForOSS.Extensions
             {
                 throw new ArgumentException("Invalid byte array length");
             }
-            int result = (byteArray[startIndex] << 8) | byteArray[startIndex + 1];
-            return result;
+            return (byteArray[startIndex] << 8) | byteArray[startIndex + 1];
         }
         /// <summary>
         /// Returns the byte array as a complete hex string
@@ -196,8 +195,7 @@ namespace Ixdalin.OSSSO.OSDPForOSS.Extensions
             // instead of an error.
             var hour = (byteArray[startIndex] >> 4) * 10 + (byteArray[startIndex] & 0x0F);
             var minute = (byteArray[startIndex + 1] >> 4) * 10 + (byteArray[startIndex + 1] & 0x0F);
-            TimeSpan result = new TimeSpan(hour, minute, 0);
-            return result;
+            return new TimeSpan(hour, minute, 0);
         }
 
         /// <summary>

@@ -36,11 +36,10 @@ namespace Ixdalin.OSSSO.OSDPForOSS.OSDP
             byte result = 0;
             // Eight passes from mask 0x80 down to 0x01; each set bit enters at the top and moves
             // down, so 0x01 becomes 0x80.
-            for (byte mask = 0x80; Convert.ToInt32(mask) > 0; mask >>= 1)
+            for (byte mask = 0x80; mask > 0; mask >>= 1)
             {
                 result = (byte)(result >> 1);
-                var tempByte = (byte)(inByte & mask);
-                if (tempByte != 0x00)
+                if ((inByte & mask) != 0x00)
                 {
                     result = (byte)(result | 0x80);
                 }

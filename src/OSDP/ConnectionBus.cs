@@ -37,7 +37,7 @@ namespace Ixdalin.OSSSO.OSDPForOSS.OSDP
             _controlPanel = controlPanel ?? throw new ArgumentNullException(nameof(controlPanel));
         }
 
-        public bool ConnectionStarted => !(_connectorId == Guid.Empty);
+        public bool ConnectionStarted => _connectorId != Guid.Empty;
 
         /// <summary>
         /// Connect to the OSDP Reader Bus

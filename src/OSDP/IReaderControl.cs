@@ -44,6 +44,6 @@ public interface IReaderControl
     Task BlinkLedSeveralTimesAsync (
         int numberOfTimes,
         LedColor color = LedColor.Red,
-        byte ledIndex = new(),
+        byte ledIndex = 0,
         ushort duration = 5);
 }

@@ -468,7 +468,7 @@ namespace Ixdalin.OSSSO.OSDPForOSS.OSDP
             {
                 try
                 {
-                    await HandleReceivedCardDataAsync(eventArgs.DeviceAddress, eventArgs.CodeData); ;
+                    await HandleReceivedCardDataAsync(eventArgs.DeviceAddress, eventArgs.CodeData);
                 }
                 catch (Exception exception)
                 {
@@ -515,7 +515,7 @@ namespace Ixdalin.OSSSO.OSDPForOSS.OSDP
                     var lengthData = info.ManufacturerSpecific.Data
                         .Skip(3)
                         .ToList();
-                    dataHandling.Data.AddRange(lengthData.ToList());
+                    dataHandling.Data.AddRange(lengthData);
                     _logger.LogTrace("Data block of {Length} bytes buffered in {Duration}ms", dataHandling.Data.Count, (DateTime.Now - dataHandling.CommandCreated).TotalMilliseconds);
                 }
 

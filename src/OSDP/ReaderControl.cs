@@ -94,15 +94,14 @@ namespace Ixdalin.OSSSO.OSDPForOSS.OSDP
         {
             // With the default duration of 5 the on and off times are each 5 units; the timer
             // field is fixed at 2500 and does not depend on duration.
-            var blinkTime = duration; // 500 ms 
             // The on phase uses the color and the off phase uses black, which produces the blink;
             // a duration above 255 is truncated by the byte casts.
             var reply = new ReaderLedControl(
                 ReaderConnectionContext.ReaderNumber,
                 ledIndex,
                 TemporaryReaderControlCode.SetTemporaryAndStartTimer,
-                (byte)blinkTime,
-                (byte)blinkTime,
+                (byte)duration,
+                (byte)duration,
                 color,
                 LedColor.Black,
                 2500,
@@ -125,17 +124,16 @@ namespace Ixdalin.OSSSO.OSDPForOSS.OSDP
         /// <returns></returns>
         public Task BlinkLedSeveralTimesAsync(int numberOfTimes, LedColor color = LedColor.Red, byte ledIndex = 0, ushort duration = 5)
         {
-            var blinkTime = duration; // 500 ms 
             // One blink is one on phase plus one off phase, so the timer is numberOfTimes * 2 *
-            // blinkTime. For example, 5 blinks at duration 1 give 10 and 8 blinks at duration 5
+            // duration. For example, 5 blinks at duration 1 give 10 and 8 blinks at duration 5
             // give 80. The result is truncated to 16 bits when the product exceeds 65535.
-            var onTime = (ushort)((ushort)numberOfTimes * 2 * (byte)blinkTime); // => numberOfTimes blinks a 2 x 500 ms
+            var onTime = (ushort)((ushort)numberOfTimes * 2 * (byte)duration); // => numberOfTimes blinks a 2 x 500 ms
             var reply = new ReaderLedControl(
                 ReaderConnectionContext.ReaderNumber,
                 ledIndex,
                 TemporaryReaderControlCode.SetTemporaryAndStartTimer,
-                (byte)blinkTime,
-                (byte)blinkTime,
+                (byte)duration,
+                (byte)duration,
                 color,
                 LedColor.Black,
                 onTime,

@@ -170,8 +170,6 @@ namespace Ixdalin.OSSSO.OSDPForOSS.OSDP.Commands
             }
         }
 
-        private byte FileNumberByte => FileNumber;
-
         /// <summary>
         /// Layout: namespace, command type, card id, two control bytes, application id, file
         /// number, key number, a 16-byte key, big-endian start address, big-endian length, then the
@@ -191,10 +189,10 @@ namespace Ixdalin.OSSSO.OSDPForOSS.OSDP.Commands
             // ApplicationId and ReadWriteKey must be set before this runs. The masking below
             // assumes a 3-byte application id and a key of at most 16 bytes.
             data.AddRange(ApplicationId);
-            data.Add(FileNumberByte);
+            data.Add(FileNumber);
             data.Add(KeyNumber);
 
-            var keyByteList = new List<byte>(ReadWriteKey.AsEnumerable());
+            var keyByteList = new List<byte>(ReadWriteKey);
             // Shorter keys are padded with zeros up to 16 bytes; a longer key is not truncated and
             // shifts every later field.
             while (keyByteList.Count < 16)
@@ -239,7 +237,7 @@ namespace Ixdalin.OSSSO.OSDPForOSS.OSDP.Commands
             // A valid reply echoes the namespace and command type and then carries a status byte.
             if (data.Length < 3)
             {
-                exception = new ManufacturerArgumentException($"Mifare data writing: Invalid reply length");
+                exception = new ManufacturerArgumentException("Mifare data writing: Invalid reply length");
                 return false;
             }
 
@@ -266,15 +264,15 @@ namespace Ixdalin.OSSSO.OSDPForOSS.OSDP.Commands
                     return true;
                 case 0x01:
                     Logger?.LogWarning("Telegram reply data are:\nResult:" + data.Take(3).ToArray().ByteArrayToSegmentedHexString() + "\nWrite error");
-                    exception = new ManufacturerArgumentException($"Mifare data writing: Write error");
+                    exception = new ManufacturerArgumentException("Mifare data writing: Write error");
                     return false;
                 case 0x02:
                     Logger?.LogWarning("Telegram reply data are:\nResult:" + data.Take(3).ToArray().ByteArrayToSegmentedHexString() + "\nNo card presented");
-                    exception = new ManufacturerArgumentException($"Mifare data writing: No card presented");
+                    exception = new ManufacturerArgumentException("Mifare data writing: No card presented");
                     return false;
                 case 0x03:
                     Logger?.LogWarning("Telegram reply data are:\nResult:" + data.Take(3).ToArray().ByteArrayToSegmentedHexString() + "\nParameter error");
-                    exception = new ManufacturerArgumentException($"Mifare data writing: Parameter error");
+                    exception = new ManufacturerArgumentException("Mifare data writing: Parameter error");
                     return false;
                 default:
                     Logger?.LogWarning("Telegram reply data are:\nResult:" + data.Take(3).ToArray().ByteArrayToSegmentedHexString() + $"\nMifare data writing: Invalid status ({statusErrorCode}) in reply");

@@ -166,9 +166,8 @@ namespace Ixdalin.OSSSO.OSDPForOSS.OSDP.Readers
             return Task.Run( // offline the implementation to avoid multi thread issues
                 () =>
                 {
-                    byte[] phgCode = Constants.PHGVendorCode;
                     // Replies from any vendor other than PHG are rejected.
-                    if (!args.ManufacturerSpecific.VendorCode.ToArray().SequenceEqual(phgCode))
+                    if (!args.ManufacturerSpecific.VendorCode.ToArray().SequenceEqual(Constants.PHGVendorCode))
                     {
                         throw new ArgumentException("Manufacturer data from invalid vendor received");
                     }
