@@ -59,12 +59,10 @@ namespace Ixdalin.OSSSO.OSDPForOSS.Entities
         public bool Sunday { get; set; }
         public TimePeriod[] TimePeriods { get; }
 
-#pragma warning disable CA1822 // Mark members as static
         /// <summary>
         /// Follows the TimePeriods array, which is fixed in length after construction.
         /// </summary>
         public int NumberOfBytes => TimePeriods.Length * TimePeriod.NumberOfBytes + 1;
-#pragma warning restore CA1822 // Mark members as static
         public override string ToString()
         {
             var result = "SOScheduledDay:" +

@@ -96,7 +96,7 @@ namespace Ixdalin.OSSSO.OSDPForOSS.OSDP
         /// Adds a OSDP reader to the reader bus
         /// </summary>
         /// <param name="deviceAddress">Address of the OSDP reader</param>
-        /// <param name="secureChannelKey">encryption key of the reader reader</param>
+        /// <param name="secureChannelKey">encryption key of the reader</param>
         public void AddDevice(byte deviceAddress, byte[] secureChannelKey = null)
         {
             // A null key leaves secure channel setup to the control panel's own defaults.

@@ -100,7 +100,7 @@ namespace Ixdalin.OSSSO.OSDPForOSS.OSDP
             _initReaderTask = Task.Factory.StartNew(InitializeReaderConnectionAsync, TaskCreationOptions.LongRunning).Unwrap();
         }
 
-        /// <inheritdoc cref="ScsBusAdapter.UpdateReaderConfiguration"/>
+        /// <inheritdoc cref="IOsdpReader.UpdateReaderConfiguration"/>
         public void UpdateReaderConfiguration(ReaderConfiguration config)
         {
             if (config == null) throw new ArgumentNullException(nameof(config));
@@ -296,12 +296,12 @@ namespace Ixdalin.OSSSO.OSDPForOSS.OSDP
                 return;
             }
 
-            await WriteInfoAndDataFromMifareCardAsync(deviceAddress, cardSpecification);
+            await WriteInfoAndDataToMifareCardAsync(deviceAddress, cardSpecification);
         }
 
-        private async Task WriteInfoAndDataFromMifareCardAsync(byte deviceAddress, OssCardSpecification cardSpecification)
+        private async Task WriteInfoAndDataToMifareCardAsync(byte deviceAddress, OssCardSpecification cardSpecification)
         {
-            _logger.LogTrace("Starting WriteInfoAndDataFromMifareCard");
+            _logger.LogTrace("Starting WriteInfoAndDataToMifareCard");
 
             if (cardSpecification.OssInfo != null)
             {
@@ -425,7 +425,7 @@ namespace Ixdalin.OSSSO.OSDPForOSS.OSDP
             {
                 continueWith = _ =>
                 {
-                    _logger.LogTrace("Task of writing {fullTelegram.ExpectedDataLength} bytes to Mifare OSS sector took {Duration} milliseconds",
+                    _logger.LogTrace("Task of writing {ExpectedLength} bytes to Mifare OSS sector took {Duration} milliseconds",
                         fullTelegram.ExpectedDataLength,
                         (DateTime.Now - fullTelegram.CommandCreated).TotalMilliseconds);
                 };
